@@ -13,7 +13,7 @@ namespace Updater
         {
             if (args.Length < 2)
             {
-                Console.WriteLine("Usage: Updater.exe <zipPath> <installDir>");
+                Console.WriteLine("Usage: Updater.exe <exeName> <installDir>");
                 Console.WriteLine("Press any key to exit...");
                 Console.ReadKey();
                 return;
