@@ -98,7 +98,7 @@ namespace Updater
             }
         }
 
-        // Detect a single root folder shared by all nested entries
+        // Detect a single root folder that holds all entries; none when a file lies at the top
         static string GetRootFolderName(ZipArchive archive)
         {
             var rootFolders = archive.Entries
@@ -107,7 +107,7 @@ namespace Updater
                 .Distinct()
                 .ToArray();
 
-            return rootFolders.Length == 1 ? rootFolders[0] + "/" : string.Empty;
+            return rootFolders.Length == 1 && archive.Entries.All(e => e.FullName.Contains('/')) ? rootFolders[0] + "/" : string.Empty;
         }
     }
 }

@@ -47,10 +47,12 @@ namespace Updater.Tests
             return installDir;
         }
 
-        [Fact]
-        public void AppliesUpdateAndStartsApp()
+        [Theory]
+        [InlineData("app/")]
+        [InlineData("")]
+        public void AppliesUpdateAndStartsApp(string top)
         {
-            string installDir = MakeInstallDir(("app/old.txt", "new"), ("app/sub/lib.txt", "lib"), ("app/run.sh", Script));
+            string installDir = MakeInstallDir((top + "old.txt", "new"), (top + "sub/lib.txt", "lib"), (top + "run.sh", Script));
 
             string output = Run("run.sh", installDir);
 
